@@ -30,7 +30,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         Guid _userid = context.UserId;
                         Guid OtheroperationrecordId = new Guid(entity.Attributes["bzmap_otheroperationid"].ToString());
                         bool _CheckProceed = false;
-                        EntityCollection _resp1 = service.RetrieveMultiple(new QueryExpression()
+                        DataCollection<Entity> _resp1 = service.RetrieveMultiple(new QueryExpression()
                         {
                             EntityName = "systemuserroles",
                             ColumnSet = new ColumnSet(new string[] { "systemuserid", "roleid" }),
@@ -56,7 +56,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             for (int i = 0; i < _resp1.Count(); i++)
                             {
                                 Guid _roleid = new Guid(_resp1[i].Attributes["roleid"].ToString());
-                                EntityCollection _resp2 = service.RetrieveMultiple(new QueryExpression()
+                                DataCollection<Entity> _resp2 = service.RetrieveMultiple(new QueryExpression()
                                 {
                                     EntityName = "role",
                                     ColumnSet = new ColumnSet(new string[] { "name", "roleid" }),
@@ -87,7 +87,7 @@ namespace Microsoft.Crm.Sdk.Samples
                         if (_CheckProceed == true)
                         {
                             bool _CheckEnable = false;
-                            EntityCollection _resp4 = service.RetrieveMultiple(new QueryExpression()
+                            DataCollection<Entity> _resp4 = service.RetrieveMultiple(new QueryExpression()
                             {
                                 Distinct = false,
                                 EntityName = "new_briritiadata",
@@ -128,7 +128,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             if (_CheckEnable == true)
                             {
                                 string _credentials = "";
-                                EntityCollection _resp10 = service.RetrieveMultiple(new QueryExpression()
+                                DataCollection<Entity> _resp10 = service.RetrieveMultiple(new QueryExpression()
                                 {
                                     EntityName = "bzmap_mapconfiguration",
                                     ColumnSet = new ColumnSet(new string[] { "bzmap_credentials" }),
@@ -153,7 +153,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     }
                                 }
 
-                                EntityCollection _resp3 = service.RetrieveMultiple(new QueryExpression()
+                                DataCollection<Entity> _resp3 = service.RetrieveMultiple(new QueryExpression()
                                 {
                                     Distinct = false,
                                     EntityName = "bzmap_otheroperation",
@@ -203,7 +203,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(_singleuserdetail.GetType());
                                                 _singleuserdetail = _qdroledetail.ReadObject(_msroledetail) as RecordDetails;
                                                 Guid _systemuserid = _userid;
-                                                EntityCollection _resulr1 = service.RetrieveMultiple(new QueryExpression()
+                                                DataCollection<Entity> _resulr1 = service.RetrieveMultiple(new QueryExpression()
                                                 {
                                                     Distinct = true,
                                                     EntityName = "systemuser",
@@ -265,7 +265,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 _multipleuserdetail = _qdroledetail.ReadObject(_msroledetail) as List<RecordDetails>;
                                                 _msroledetail.Close();
                                                 Guid _systemuserid = _userid;
-                                                EntityCollection _resulr1 = service.RetrieveMultiple(new QueryExpression()
+                                                DataCollection<Entity> _resulr1 = service.RetrieveMultiple(new QueryExpression()
                                                 {
                                                     Distinct = true,
                                                     EntityName = "systemuser",
@@ -321,7 +321,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                         }
                                         if (_comment == "GetGeoCodeAllRecords")
                                         {
-                                            EntityCollection _respentityschemaname = service.RetrieveMultiple(new QueryExpression()
+                                            DataCollection<Entity> _respentityschemaname = service.RetrieveMultiple(new QueryExpression()
                                             {
                                                 EntityName = "bzmap_mapentity",
                                                 ColumnSet = new ColumnSet(new string[] { "bzmap_cityfield", "bzmap_countryfield", "bzmap_entityprimaryfield", "bzmap_generategeocodeenable", "bzmap_longitudefield", "bzmap_latitudefield", "bzmap_name", "bzmap_postalcodefield", "bzmap_statefield", "bzmap_street1field", "bzmap_street2field" }),
@@ -431,7 +431,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         }
                                                                     }
                                                         };
-                                                        EntityCollection _resultentities = service.RetrieveMultiple(_qsentities).Entities;
+                                                        DataCollection<Entity> _resultentities = service.RetrieveMultiple(_qsentities).Entities;
                                                         #endregion
                                                         if (_resultentities.Count > 0)
                                                         {
@@ -557,7 +557,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 _selectedrecords = _qdroledetail.ReadObject(_msroledetail) as List<RecordDetails>;
                                                 _msroledetail.Close();
                                             }
-                                            EntityCollection _respentityschemaname = service.RetrieveMultiple(new QueryExpression()
+                                            DataCollection<Entity> _respentityschemaname = service.RetrieveMultiple(new QueryExpression()
                                             {
                                                 EntityName = "bzmap_mapentity",
                                                 ColumnSet = new ColumnSet(new string[] { "bzmap_cityfield", "bzmap_countryfield", "bzmap_entityprimaryfield", "bzmap_generategeocodeenable", "bzmap_longitudefield", "bzmap_latitudefield", "bzmap_name", "bzmap_postalcodefield", "bzmap_statefield", "bzmap_street1field", "bzmap_street2field" }),
@@ -679,7 +679,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                             }
                                                                         }
                                                             };
-                                                            EntityCollection _resultentities = service.RetrieveMultiple(_qsentities).Entities;
+                                                            DataCollection<Entity> _resultentities = service.RetrieveMultiple(_qsentities).Entities;
                                                             #endregion
                                                             if (_resultentities.Count > 0)
                                                             {
