@@ -127,6 +127,23 @@ namespace Microsoft.Crm.Sdk.Samples
                             else { _CheckEnable = false; }
                             if (_CheckEnable == true)
                             {
+                                ProcessOtherOperation(service, _userid, OtheroperationrecordId);
+                            }
+                        }
+                    }
+                    catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex)
+                    {
+                        throw new InvalidPluginExecutionException("An error occurred in plug-in.", ex);
+                    }
+                    catch (Exception ex)
+                    {
+                        throw new InvalidPluginExecutionException(string.Format("Map plugin: {0}", ex.Message));
+                    }
+
+                }
+            }
+            public void ProcessOtherOperation(IOrganizationService service, Guid _userid, Guid OtheroperationrecordId)
+            {
                                 string _credentials = "";
                                 DataCollection<Entity> _resp10 = service.RetrieveMultiple(new QueryExpression()
                                 {
@@ -889,19 +906,6 @@ namespace Microsoft.Crm.Sdk.Samples
                                         }
                                     }
                                 }
-                            }
-                        }
-                    }
-                    catch (FaultException<Microsoft.Xrm.Sdk.OrganizationServiceFault> ex)
-                    {
-                        throw new InvalidPluginExecutionException("An error occurred in plug-in.", ex);
-                    }
-                    catch (Exception ex)
-                    {
-                        throw new InvalidPluginExecutionException(string.Format("Map plugin: {0}", ex.Message));
-                    }
-
-                }
             }
             #region decrypt key
             public string DecryptString(string cipherText)
