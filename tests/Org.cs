@@ -7,7 +7,9 @@ using FakeXrmEasy.Middleware;
 using FakeXrmEasy.Middleware.Crud;
 using FakeXrmEasy.Middleware.Messages;
 using FakeXrmEasy.Plugins;
+using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
+using Stubs;
 
 namespace Tests
 {
@@ -19,6 +21,7 @@ namespace Tests
             var ctx = MiddlewareBuilder.New()
                 .AddCrud()
                 .AddFakeMessageExecutors(Assembly.GetAssembly(typeof(FakeXrmEasy.FakeMessageExecutors.AddListMembersListRequestExecutor)))
+                .AddFakeMessageExecutor<SendEmailFromTemplateRequest>(new SendEmailFromTemplateRequestExecutor())
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5)
