@@ -16,6 +16,13 @@ namespace Microsoft.Crm.Sdk.Samples
 {
         public class Email_Owner_Change : IPlugin
         {
+            // The geocoding service's address: the step's unsecure configuration, else the service in the code.
+            private string _geocodeaddress = "https://dev.virtualearth.net/REST/v1/Locations";
+            public Email_Owner_Change() { }
+            public Email_Owner_Change(string unsecureConfig, string secureConfig)
+            {
+                if (!String.IsNullOrEmpty(unsecureConfig)) { _geocodeaddress = unsecureConfig; }
+            }
             public void Execute(IServiceProvider serviceProvider)
             {
                 ITracingService tracingService = (ITracingService)serviceProvider.GetService(typeof(ITracingService));
@@ -492,7 +499,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                     double _latitude = -1;
                                                                     double _longitude = -1;
                                                                     string _geocoderequest = string.Format(
-                                                                       "https://dev.virtualearth.net/REST/v1/Locations?countryRegion={0}&adminDistrict={1}&locality={2}&postalCode={3}&addressLine={4}&o=json&key={5}",
+                                                                       _geocodeaddress + "?countryRegion={0}&adminDistrict={1}&locality={2}&postalCode={3}&addressLine={4}&o=json&key={5}",
                                                                         Uri.EscapeDataString(_country),
                                                                         Uri.EscapeDataString(_state),
                                                                         Uri.EscapeDataString(_locality),
@@ -738,7 +745,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                         double _latitude = -1;
                                                                         double _longitude = -1;
                                                                         string _geocoderequest = string.Format(
-                                                                           "https://dev.virtualearth.net/REST/v1/Locations?countryRegion={0}&adminDistrict={1}&locality={2}&postalCode={3}&addressLine={4}&o=json&key={5}",
+                                                                           _geocodeaddress + "?countryRegion={0}&adminDistrict={1}&locality={2}&postalCode={3}&addressLine={4}&o=json&key={5}",
                                                                             Uri.EscapeDataString(_country),
                                                                             Uri.EscapeDataString(_state),
                                                                             Uri.EscapeDataString(_locality),
