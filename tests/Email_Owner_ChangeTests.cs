@@ -8,6 +8,8 @@ using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Plugins;
 using Microsoft.Crm.Sdk.Samples;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Query;
+using Stubs;
 using Xunit;
 
 namespace Tests
@@ -144,6 +146,69 @@ namespace Tests
                 Assert.Equal(UserId, Party(email, "from"));
                 Assert.Equal(detail.RecordId, email.GetAttributeValue<EntityReference>("regardingobjectid").Id);
             }
+        }
+
+        const string Key = "test-key";
+
+        // The geocoding key, and the map entity row naming the entity and its address and coordinate fields.
+        static Entity[] Geocoding(string entityName) => new[]
+        {
+            Org.Record("bzmap_mapconfiguration", Guid.NewGuid(), ("bzmap_credentials", Key)),
+            Org.Record("bzmap_mapentity", Guid.NewGuid(), ("bzmap_name", entityName), ("bzmap_entityprimaryfield", entityName + "id"),
+                ("bzmap_latitudefield", "address1_latitude"), ("bzmap_longitudefield", "address1_longitude"), ("bzmap_street1field", "address1_line1"),
+                ("bzmap_cityfield", "address1_city"), ("bzmap_postalcodefield", "address1_postalcode"), ("bzmap_countryfield", "address1_country")),
+        };
+
+        static Entity Place(string entityName, string country, string city, string postalCode) =>
+            Org.Record(entityName, Guid.NewGuid(), ("address1_country", country), ("address1_city", city), ("address1_postalcode", postalCode));
+
+        static (double?, double?, int?) Geo(IXrmFakedContext ctx, Entity record)
+        {
+            var e = ctx.GetOrganizationService().Retrieve(record.LogicalName, record.Id, new ColumnSet(true));
+            return (e.GetAttributeValue<double?>("address1_latitude"), e.GetAttributeValue<double?>("address1_longitude"), e.GetAttributeValue<OptionSetValue>("bzmap_geoconfidence")?.Value);
+        }
+
+        [Theory]
+        [InlineData("account")]
+        [InlineData("bzmap_site")]
+        public void GetGeoCodeAllRecordsGeocodesEveryRecordWithoutCoordinates(string entityName)
+        {
+            using var service = new GeocodingService(Key);
+            var london = Place(entityName, "United Kingdom", "London", "SW1A 1AA");
+            var seattle = Place(entityName, "United States", "Seattle", "");
+            var lyon = Place(entityName, "France", "Lyon", "69001");
+            var placed = Place(entityName, "Germany", "Berlin", "10117");
+            placed["address1_latitude"] = 1.0;
+            placed["address1_longitude"] = 2.0;
+            var nowhere = Place(entityName, "Atlantis", "Poseidonia", "00000");
+            var ctx = Organisation(Geocoding(entityName).Append(Operation("GetGeoCodeAllRecords", entityName, new List<RecordDetails>()))
+                .Concat(new[] { london, seattle, lyon, placed, nowhere }).ToArray());
+
+            new Email_Owner_Change(service.Address, null).ProcessOtherOperation(ctx.GetOrganizationService(), UserId, OperationId);
+
+            int? Confidence(int value) => entityName == "account" ? value : null;
+            Assert.Equal((51.5014, -0.1419, Confidence(877280000)), Geo(ctx, london));
+            Assert.Equal((47.6101, -122.3344, Confidence(877280001)), Geo(ctx, seattle));
+            Assert.Equal((46.2276, 2.2137, Confidence(877280002)), Geo(ctx, lyon));
+            Assert.Equal((1.0, 2.0, (int?)null), Geo(ctx, placed));
+            Assert.Equal(((double?)null, (double?)null, (int?)null), Geo(ctx, nowhere));
+        }
+
+        [Theory]
+        [InlineData(Key, true)]
+        [InlineData("another-key", false)]
+        public void GetGeoCodeSelectedRecordsGeocodesOnlyTheChosenRecordsWithTheRightKey(string serviceKey, bool updated)
+        {
+            using var service = new GeocodingService(serviceKey);
+            var london = Place("account", "United Kingdom", "London", "SW1A 1AA");
+            var paris = Place("account", "France", "Paris", "75001");
+            var ctx = Organisation(Geocoding("account").Append(Operation("GetGeoCodeSelectedRecords", "account", new List<RecordDetails> { Detail(london.Id, "London") }))
+                .Concat(new[] { london, paris }).ToArray());
+
+            new Email_Owner_Change(service.Address, null).ProcessOtherOperation(ctx.GetOrganizationService(), UserId, OperationId);
+
+            Assert.Equal(updated ? (51.5014, -0.1419, 877280000) : (null, null, null), Geo(ctx, london));
+            Assert.Equal(((double?)null, (double?)null, (int?)null), Geo(ctx, paris));
         }
     }
 }
