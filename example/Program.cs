@@ -60,7 +60,7 @@ ctx.AddRelationship("systemuserroles_association", new XrmFakedRelationship("sys
 ctx.Initialize(_records);
 
 // The steps as the solution registers them.
-ctx.RegisterPluginStep<AssignRoleAddToConfiguration>("Associate", ProcessingStepStage.Postoperation);
+ctx.RegisterPluginStep<AssignRoleAddToConfiguration>(new PluginStepDefinition { MessageName = "Associate", Stage = ProcessingStepStage.Postoperation });
 ctx.RegisterPluginStep<Email_Owner_Change>(new PluginStepDefinition
 {
     MessageName = "Create",
@@ -69,7 +69,7 @@ ctx.RegisterPluginStep<Email_Owner_Change>(new PluginStepDefinition
     Configurations = new PluginStepConfigurations { UnsecureConfig = _geocode },
 });
 // Not a step of the solution: notes each record that the action creates, for the file and the printout.
-ctx.RegisterPluginStep<Created>("Create", ProcessingStepStage.Postoperation);
+ctx.RegisterPluginStep<Created>(new PluginStepDefinition { MessageName = "Create", Stage = ProcessingStepStage.Postoperation });
 
 var _before = _records.Select(r => r.Id).ToHashSet();
 var service = ctx.GetOrganizationService();
@@ -115,7 +115,8 @@ static object ToValue(JsonNode node) => node switch
     JsonValue v when v.TryGetValue(out string s) => Guid.TryParse(s, out Guid g) ? g : s,
     JsonValue v when v.TryGetValue(out bool b) => b,
     JsonValue v when v.TryGetValue(out int i) => i,
-    JsonValue v => (double)v,
+    null => null,
+    _ => (double)node,
 };
 
 static JsonNode ToJson(object value) => value switch
