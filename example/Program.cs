@@ -6,7 +6,6 @@
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using FakeXrmEasy;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Abstractions.Enums;
 using FakeXrmEasy.Abstractions.Plugins.Enums;
@@ -71,7 +70,6 @@ ctx.RegisterPluginStep<Email_Owner_Change>(new PluginStepDefinition
 // Not a step of the solution: notes each record that the action creates, for the file and the printout.
 ctx.RegisterPluginStep<Created>(new PluginStepDefinition { MessageName = "Create", Stage = ProcessingStepStage.Postoperation });
 
-var _before = _records.Select(r => r.Id).ToHashSet();
 var service = ctx.GetOrganizationService();
 try
 {
@@ -122,7 +120,6 @@ static object ToValue(JsonNode node) => node switch
 static JsonNode ToJson(object value) => value switch
 {
     Entity[] parties => new JsonArray(parties.Select(p => ToJson(p["partyid"])).ToArray()),
-    EntityCollection parties => new JsonArray(parties.Entities.Select(p => ToJson(p["partyid"])).ToArray()),
     OptionSetValue o => new JsonObject { ["value"] = o.Value },
     EntityReference r => new JsonObject { ["logicalName"] = r.LogicalName, ["id"] = r.Id.ToString() },
     _ => JsonSerializer.SerializeToNode(value),

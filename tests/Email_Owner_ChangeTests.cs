@@ -43,8 +43,8 @@ namespace Tests
             Org.Record("systemuser", OwnerId, ("fullname", "New Owner")),
         }).ToArray());
 
-        static void Process(IXrmFakedContext ctx) =>
-            new Email_Owner_Change().ProcessOtherOperation(ctx.GetOrganizationService(), UserId, OperationId);
+        static void Process(IXrmFakedContext ctx, string geocodingAddress = null) =>
+            new Email_Owner_Change(geocodingAddress, null).ProcessOtherOperation(ctx.GetOrganizationService(), UserId, OperationId);
 
         static Guid Party(Entity email, string name) =>
             ((Entity[])email[name]).Single().GetAttributeValue<EntityReference>("partyid").Id;
@@ -184,7 +184,7 @@ namespace Tests
             var ctx = Organisation(Geocoding(entityName).Append(Operation("GetGeoCodeAllRecords", entityName, new List<RecordDetails>()))
                 .Concat(new[] { london, seattle, lyon, placed, nowhere }).ToArray());
 
-            new Email_Owner_Change(service.Address, null).ProcessOtherOperation(ctx.GetOrganizationService(), UserId, OperationId);
+            Process(ctx, service.Address);
 
             int? Confidence(int value) => entityName == "account" ? value : null;
             Assert.Equal((51.5014, -0.1419, Confidence(877280000)), Geo(ctx, london));
@@ -205,7 +205,7 @@ namespace Tests
             var ctx = Organisation(Geocoding("account").Append(Operation("GetGeoCodeSelectedRecords", "account", new List<RecordDetails> { Detail(london.Id, "London") }))
                 .Concat(new[] { london, paris }).ToArray());
 
-            new Email_Owner_Change(service.Address, null).ProcessOtherOperation(ctx.GetOrganizationService(), UserId, OperationId);
+            Process(ctx, service.Address);
 
             Assert.Equal(updated ? (51.5014, -0.1419, 877280000) : (null, null, null), Geo(ctx, london));
             Assert.Equal(((double?)null, (double?)null, (int?)null), Geo(ctx, paris));
