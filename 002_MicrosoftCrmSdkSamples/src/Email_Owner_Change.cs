@@ -222,11 +222,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                             if (_resp3[0].Attributes.Contains("bzmap_recorddetail"))
                                             {
                                                 string _record = _resp3[0].Attributes["bzmap_recorddetail"].ToString();
-                                                RecordDetails _singleuserdetail = new RecordDetails();
                                                 MemoryStream _msroledetail = new MemoryStream(Encoding.UTF8.GetBytes(_record));
-                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(_singleuserdetail.GetType());
-                                                _singleuserdetail = _qdroledetail.ReadObject(_msroledetail) as RecordDetails;
-                                                Guid _systemuserid = _userid;
+                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(RecordDetails));
+                                                RecordDetails _singleuserdetail = _qdroledetail.ReadObject(_msroledetail) as RecordDetails;
                                                 DataCollection<Entity> _resulr1 = service.RetrieveMultiple(new QueryExpression()
                                                 {
                                                     Distinct = true,
@@ -241,7 +239,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                         FilterOperator = LogicalOperator.And,
                                                         Conditions=
                                                         {
-                                                            new ConditionExpression("systemuserid",ConditionOperator.Equal,_systemuserid)
+                                                            new ConditionExpression("systemuserid",ConditionOperator.Equal,_userid)
                                                         }
                                                     }
                                                 }
@@ -250,7 +248,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 var _user1= _resulr1[0].Attributes["fullname"];
                                                 #region create email activity
                                                 Entity fromParty = new Entity("activityparty");
-                                                fromParty["partyid"] = new EntityReference("systemuser", _systemuserid);
+                                                fromParty["partyid"] = new EntityReference("systemuser", _userid);
                                                 string _AssignTo = _singleuserdetail.AssignToUserName.ToString();
                                                 string _AssignToId = _singleuserdetail.AssignToUserId.ToString();
                                                 Entity toParty = new Entity("activityparty");
@@ -274,7 +272,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     IssueSend = true,
                                                     TrackingToken = ""
                                                 };
-                                                SendEmailResponse sendEmailResponse = (SendEmailResponse)service.Execute(sendEmailRequest);
+                                                service.Execute(sendEmailRequest);
                                                 #endregion
                                             }
                                         }
@@ -288,7 +286,6 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
                                                 _multipleuserdetail = _qdroledetail.ReadObject(_msroledetail) as List<RecordDetails>;
                                                 _msroledetail.Close();
-                                                Guid _systemuserid = _userid;
                                                 DataCollection<Entity> _resulr1 = service.RetrieveMultiple(new QueryExpression()
                                                 {
                                                     Distinct = true,
@@ -303,7 +300,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                         FilterOperator = LogicalOperator.And,
                                                         Conditions=
                                                         {
-                                                            new ConditionExpression("systemuserid",ConditionOperator.Equal,_systemuserid)
+                                                            new ConditionExpression("systemuserid",ConditionOperator.Equal,_userid)
                                                         }
                                                     }
                                                 }
@@ -312,7 +309,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 var _user = _resulr1[0].Attributes["fullname"];
                                                 #region create email activity
                                                 Entity fromParty = new Entity("activityparty");
-                                                fromParty["partyid"] = new EntityReference("systemuser", _systemuserid);
+                                                fromParty["partyid"] = new EntityReference("systemuser", _userid);
                                                 string _AssignTo = _multipleuserdetail[0].AssignToUserName.ToString();
                                                 string _AssignToId = _multipleuserdetail[0].AssignToUserId.ToString();
                                                 Entity toParty = new Entity("activityparty");
@@ -339,7 +336,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     IssueSend = true,
                                                     TrackingToken = ""
                                                 };
-                                                SendEmailResponse sendEmailResponse = (SendEmailResponse)service.Execute(sendEmailRequest);
+                                                service.Execute(sendEmailRequest);
                                                 #endregion
                                             }
                                         }
@@ -514,11 +511,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                             #region retriev location json response
                                                                             string _geocoderesponse = wc.DownloadString(_geocoderequest);
                                                                             _geocoderesponse = _geocoderesponse.Replace("__type", "mytype");
-                                                                            LocationQueryResponse _locationqueryresponse = new LocationQueryResponse();
 
                                                                             MemoryStream _mslocationqueryresponse = new MemoryStream(Encoding.UTF8.GetBytes(_geocoderesponse));
-                                                                            System.Runtime.Serialization.Json.DataContractJsonSerializer _qdlocationqueryresponse = new System.Runtime.Serialization.Json.DataContractJsonSerializer(_locationqueryresponse.GetType());
-                                                                            _locationqueryresponse = _qdlocationqueryresponse.ReadObject(_mslocationqueryresponse) as LocationQueryResponse;
+                                                                            System.Runtime.Serialization.Json.DataContractJsonSerializer _qdlocationqueryresponse = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(LocationQueryResponse));
+                                                                            LocationQueryResponse _locationqueryresponse = _qdlocationqueryresponse.ReadObject(_mslocationqueryresponse) as LocationQueryResponse;
                                                                             _mslocationqueryresponse.Close();
                                                                             #endregion
                                                                             #region get lattitude and logitude
@@ -760,11 +756,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                                 #region retriev location json response
                                                                                 string _geocoderesponse = wc.DownloadString(_geocoderequest);
                                                                                 _geocoderesponse = _geocoderesponse.Replace("__type", "mytype");
-                                                                                LocationQueryResponse _locationqueryresponse = new LocationQueryResponse();
 
                                                                                 MemoryStream _mslocationqueryresponse = new MemoryStream(Encoding.UTF8.GetBytes(_geocoderesponse));
-                                                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdlocationqueryresponse = new System.Runtime.Serialization.Json.DataContractJsonSerializer(_locationqueryresponse.GetType());
-                                                                                _locationqueryresponse = _qdlocationqueryresponse.ReadObject(_mslocationqueryresponse) as LocationQueryResponse;
+                                                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdlocationqueryresponse = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(LocationQueryResponse));
+                                                                                LocationQueryResponse _locationqueryresponse = _qdlocationqueryresponse.ReadObject(_mslocationqueryresponse) as LocationQueryResponse;
                                                                                 _mslocationqueryresponse.Close();
                                                                                 #endregion
 
@@ -825,20 +820,13 @@ namespace Microsoft.Crm.Sdk.Samples
                                             System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
                                             AllRecordsList = _qdroledetail.ReadObject(_msroledetail) as List<RecordDetails>;
                                             _msroledetail.Close();
-                                            string _othernameschema = "";
-                                            if (_resp3[0].Attributes.Contains("bzmap_entityschemaname"))
-                                            {
-                                                _othernameschema = _resp3[0].Attributes["bzmap_entityschemaname"].ToString();
-                                            }
                                             string _marketingListId = "";
                                             if (_resp3[0].Attributes.Contains("bzmap_marketinglistid"))
                                             {
                                                 _marketingListId = _resp3[0].Attributes["bzmap_marketinglistid"].ToString();
                                             }
-                                            if (_othernameschema == "account" || _othernameschema == "contact" || _othernameschema == "lead")
+                                            if (_othername == "account" || _othername == "contact" || _othername == "lead")
                                             {
-                                                AddListMembersListRequest _addListMembersListRequest = new AddListMembersListRequest();
-                                                _addListMembersListRequest.ListId = new Guid(_marketingListId);
                                                 Guid[] _selectedRecords = new Guid[AllRecordsList.Count];
                                                 for (int _int = 0; _int < AllRecordsList.Count(); _int++)
                                                 {
@@ -855,10 +843,9 @@ namespace Microsoft.Crm.Sdk.Samples
                                         if (_comment == "EmailTemplate")
                                         {
                                             string _record = _resp3[0].Attributes["bzmap_recorddetail"].ToString();
-                                            RecordDetails _recorddetails = new RecordDetails();
                                             MemoryStream _msrecorddetails = new MemoryStream(Encoding.UTF8.GetBytes(_record));
-                                            System.Runtime.Serialization.Json.DataContractJsonSerializer _qdrecorddetails = new System.Runtime.Serialization.Json.DataContractJsonSerializer(_recorddetails.GetType());
-                                            _recorddetails = _qdrecorddetails.ReadObject(_msrecorddetails) as RecordDetails;
+                                            System.Runtime.Serialization.Json.DataContractJsonSerializer _qdrecorddetails = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(RecordDetails));
+                                            RecordDetails _recorddetails = _qdrecorddetails.ReadObject(_msrecorddetails) as RecordDetails;
 
                                             Entity fromParty = new Entity("activityparty");
                                             fromParty["partyid"] = new EntityReference("systemuser", _recorddetails.UserId);
@@ -878,7 +865,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 RegardingId = _recorddetails.RecordId,
                                                 RegardingType = _othername,
                                             };
-                                            SendEmailFromTemplateResponse _sendEmailFromTemplateResponse = (SendEmailFromTemplateResponse)service.Execute(_sendEmailFromTemplateRequest);
+                                            service.Execute(_sendEmailFromTemplateRequest);
                                         }
                                         if (_comment == "EmailTemplateBulk")
                                         {
@@ -908,7 +895,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     RegardingId = _recorddetails[_int].RecordId,
                                                     RegardingType = _recorddetails[_int].SchemaName,
                                                 };
-                                                SendEmailFromTemplateResponse _sendEmailFromTemplateResponse = (SendEmailFromTemplateResponse)service.Execute(_sendEmailFromTemplateRequest);
+                                                service.Execute(_sendEmailFromTemplateRequest);
                                             }
                                         }
                                     }
