@@ -222,10 +222,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                             if (_resp3[0].Attributes.Contains("bzmap_recorddetail"))
                                             {
                                                 string _record = _resp3[0].Attributes["bzmap_recorddetail"].ToString();
-                                                MemoryStream _msroledetail = new MemoryStream(Encoding.UTF8.GetBytes(_record));
-                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(RecordDetails));
-                                                RecordDetails _singleuserdetail = _qdroledetail.ReadObject(_msroledetail) as RecordDetails;
-                                                DataCollection<Entity> _resulr1 = service.RetrieveMultiple(new QueryExpression()
+                                                MemoryStream _msrecorddetails = new MemoryStream(Encoding.UTF8.GetBytes(_record));
+                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdrecorddetails = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(RecordDetails));
+                                                RecordDetails _singleuserdetail = _qdrecorddetails.ReadObject(_msrecorddetails) as RecordDetails;
+                                                DataCollection<Entity> _resultuser = service.RetrieveMultiple(new QueryExpression()
                                                 {
                                                     Distinct = true,
                                                     EntityName = "systemuser",
@@ -245,7 +245,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 }
                                             }
                                                 }).Entities;
-                                                var _user1= _resulr1[0].Attributes["fullname"];
+                                                var _user1= _resultuser[0].Attributes["fullname"];
                                                 #region create email activity
                                                 Entity fromParty = new Entity("activityparty");
                                                 fromParty["partyid"] = new EntityReference("systemuser", _userid);
@@ -282,11 +282,11 @@ namespace Microsoft.Crm.Sdk.Samples
                                             {
                                                 string _record = _resp3[0].Attributes["bzmap_recorddetail"].ToString();
                                                 List<RecordDetails> _multipleuserdetail = null;
-                                                MemoryStream _msroledetail = new MemoryStream(Encoding.UTF8.GetBytes(_record));
-                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
-                                                _multipleuserdetail = _qdroledetail.ReadObject(_msroledetail) as List<RecordDetails>;
-                                                _msroledetail.Close();
-                                                DataCollection<Entity> _resulr1 = service.RetrieveMultiple(new QueryExpression()
+                                                MemoryStream _msrecorddetails = new MemoryStream(Encoding.UTF8.GetBytes(_record));
+                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdrecorddetails = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
+                                                _multipleuserdetail = _qdrecorddetails.ReadObject(_msrecorddetails) as List<RecordDetails>;
+                                                _msrecorddetails.Close();
+                                                DataCollection<Entity> _resultuser = service.RetrieveMultiple(new QueryExpression()
                                                 {
                                                     Distinct = true,
                                                     EntityName = "systemuser",
@@ -306,7 +306,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                 }
                                             }
                                                 }).Entities;
-                                                var _user = _resulr1[0].Attributes["fullname"];
+                                                var _user = _resultuser[0].Attributes["fullname"];
                                                 #region create email activity
                                                 Entity fromParty = new Entity("activityparty");
                                                 fromParty["partyid"] = new EntityReference("systemuser", _userid);
@@ -572,10 +572,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                             if (_resp3[0].Attributes.Contains("bzmap_recorddetail"))
                                             {
                                                 string _record = _resp3[0].Attributes["bzmap_recorddetail"].ToString();
-                                                MemoryStream _msroledetail = new MemoryStream(Encoding.UTF8.GetBytes(_record));
-                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
-                                                _selectedrecords = _qdroledetail.ReadObject(_msroledetail) as List<RecordDetails>;
-                                                _msroledetail.Close();
+                                                MemoryStream _msrecorddetails = new MemoryStream(Encoding.UTF8.GetBytes(_record));
+                                                System.Runtime.Serialization.Json.DataContractJsonSerializer _qdrecorddetails = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
+                                                _selectedrecords = _qdrecorddetails.ReadObject(_msrecorddetails) as List<RecordDetails>;
+                                                _msrecorddetails.Close();
                                             }
                                             DataCollection<Entity> _respentityschemaname = service.RetrieveMultiple(new QueryExpression()
                                             {
@@ -667,7 +667,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     {
 
                                                         #region fetch all records without latitude and longitude
-                                                        foreach(RecordDetails _recordframelist in _selectedrecords)
+                                                        foreach(RecordDetails _selectedrecord in _selectedrecords)
                                                         {
                                                             QueryExpression _qsentities = new QueryExpression
                                                             {
@@ -693,7 +693,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                                                                     Operator = ConditionOperator.Equal,
                                                                                     Values =
                                                                                     {
-                                                                                       _recordframelist.RecordId
+                                                                                       _selectedrecord.RecordId
                                                                                     }
                                                                                 }
                                                                             }
@@ -816,10 +816,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                         {
                                             string _record = _resp3[0].Attributes["bzmap_recorddetail"].ToString();
                                             List<RecordDetails> AllRecordsList = null;
-                                            MemoryStream _msroledetail = new MemoryStream(Encoding.UTF8.GetBytes(_record));
-                                            System.Runtime.Serialization.Json.DataContractJsonSerializer _qdroledetail = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
-                                            AllRecordsList = _qdroledetail.ReadObject(_msroledetail) as List<RecordDetails>;
-                                            _msroledetail.Close();
+                                            MemoryStream _msrecorddetails = new MemoryStream(Encoding.UTF8.GetBytes(_record));
+                                            System.Runtime.Serialization.Json.DataContractJsonSerializer _qdrecorddetails = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(List<RecordDetails>));
+                                            AllRecordsList = _qdrecorddetails.ReadObject(_msrecorddetails) as List<RecordDetails>;
+                                            _msrecorddetails.Close();
                                             string _marketingListId = "";
                                             if (_resp3[0].Attributes.Contains("bzmap_marketinglistid"))
                                             {
