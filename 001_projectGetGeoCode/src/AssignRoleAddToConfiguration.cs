@@ -91,7 +91,7 @@ namespace projectGetGeoCode
                     };
                     // The result of this query is never read; removing it changes nothing but one
                     // service call.
-                    var records1 = orgService.RetrieveMultiple(query).Entities;
+                    orgService.RetrieveMultiple(query);
 
                     // The field names below point the map entity at the check-in table's own
                     // address, coordinate, id and name columns.
@@ -106,7 +106,6 @@ namespace projectGetGeoCode
                     e["torlelio_latitudefield"] = "torlelio_checkinlatitude";
                     e["torlelio_longitudefield"] = "torlelio_checkinlongitude";
                     e["torlelio_pluralname"] = "Check Ins";
-                    e["torlelio_displayname"] = "Check Ins";
                     e["torlelio_displayname"] = "Check Ins";
                     e["torlelio_entityprimaryfield"] = "torlelio_checkinid";
                     e["torlelio_apientityname"] = "torlelio_checkins";
@@ -153,14 +152,14 @@ namespace projectGetGeoCode
 
                     le1.LinkEntities.Add(le2);
                     query1.LinkEntities.Add(le1);
-                    var entity = orgService.RetrieveMultiple(query1);
+                    var roles = orgService.RetrieveMultiple(query1);
 
                     bool flag = false;
-                    foreach (var entity1 in entity.Entities)
+                    foreach (var role in roles.Entities)
                     {
-                        if (entity1.Attributes.Contains("name"))
+                        if (role.Attributes.Contains("name"))
                         {
-                            var rolename = entity1.Attributes["name"].ToString();
+                            var rolename = role.Attributes["name"].ToString();
                             // Only these three role names by exact text get a map configuration; a
                             // renamed or translated role is ignored.
                             if (rolename == "BririTia Quick Maps Admin" || rolename == "System Administrator" || rolename == "BririTia Quick Maps User")
@@ -289,7 +288,7 @@ namespace projectGetGeoCode
                             ColumnSet = new ColumnSet("torlelio_name", "torlelio_isfieldlinked", "torlelio_ownerfield", "torlelio_apientityname", "torlelio_isactivityentity", "torlelio_primarynamefield", "torlelio_primarynamefield_displayname", "torlelio_entityprimaryfield", "torlelio_generategeocodeenable", "torlelio_street1field", "torlelio_street2field", "torlelio_cityfield", "torlelio_statefield", "torlelio_postalcodefield", "torlelio_countryfield", "torlelio_latitudefield", "torlelio_longitudefield", "torlelio_displayname", "torlelio_pluralname")
                         };
                         // This query result is also never read.
-                        var records1 = orgService.RetrieveMultiple(query).Entities;
+                        orgService.RetrieveMultiple(query);
 
                         Entity e = new Entity("torlelio_mapentity");
                         e["torlelio_name"] = "torlelio_checkin";
@@ -302,7 +301,6 @@ namespace projectGetGeoCode
                         e["torlelio_latitudefield"] = "torlelio_checkinlatitude";
                         e["torlelio_longitudefield"] = "torlelio_checkinlongitude";
                         e["torlelio_pluralname"] = "Check Ins";
-                        e["torlelio_displayname"] = "Check Ins";
                         e["torlelio_displayname"] = "Check Ins";
                         e["torlelio_entityprimaryfield"] = "torlelio_checkinid";
                         e["torlelio_apientityname"] = "torlelio_checkins";
