@@ -181,7 +181,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 {
                                     Distinct = false,
                                     EntityName = "bzmap_otheroperation",
-                                    ColumnSet = new ColumnSet(new string[] { "bzmap_recorddetail", "bzmap_recorddetail", "bzmap_comment", "bzmap_name", "bzmap_entityschemaname", "bzmap_organizationurl", "bzmap_marketinglistid" }),
+                                    ColumnSet = new ColumnSet(new string[] { "bzmap_recorddetail", "bzmap_comment", "bzmap_name", "bzmap_entityschemaname", "bzmap_organizationurl", "bzmap_marketinglistid" }),
                                     Criteria =
                                     {
                                         Conditions =
